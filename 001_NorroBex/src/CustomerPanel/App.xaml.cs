@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace NorroBex.CustomerPanel;
+
+public partial class App : Application
+{
+}

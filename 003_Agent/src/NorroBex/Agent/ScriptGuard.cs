@@ -1,0 +1,32 @@
+using System.Text.RegularExpressions;
+
+namespace NorroBex.Agent;
+
+public static partial class ScriptGuard
+{
+    public static bool RequiresApproval(string script)
+    {
+        if (Dangerous().IsMatch(script)) return true;
+        foreach (Match match in RemoveItem().Matches(script))
+        {
+            // A Remove-Item command is taken to run up to the next semicolon or line break, and
+            // only that segment is checked.
+            var semicolon = script.IndexOfAny([';', '\n', '\r'], match.Index);
+            var segment = script[match.Index..(semicolon < 0 ? script.Length : semicolon)];
+            // Any ".." in the segment, or a target outside the listed temp, spool and cache
+            // locations, needs approval.
+            if (segment.Contains("..", StringComparison.Ordinal) || !SafeCleanupPath().IsMatch(segment))
+                return true;
+        }
+        return false;
+    }
+
+    [GeneratedRegex(@"(?i)\b(Restart-Computer|Stop-Computer|Format-Volume|Clear-Disk|Set-MpPreference|diskpart|bcdedit|reg\s+delete|format\s+[a-z]:)\b")]
+    private static partial Regex Dangerous();
+
+    [GeneratedRegex(@"(?i)\bRemove-Item\b")]
+    private static partial Regex RemoveItem();
+
+    [GeneratedRegex(@"(?i)(\$env:(TEMP|TMP)\b|C:\\Windows\\Temp\\|C:\\Windows\\System32\\spool\\PRINTERS\\|\$env:LOCALAPPDATA\\[^\s;]*\\Cache\\)")]
+    private static partial Regex SafeCleanupPath();
+}

@@ -12,11 +12,12 @@ class Program
         }
 
         var package = Path.GetFullPath(args[1]);
-        var root = Path.GetFullPath(args[3]);
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[3]));
         var expected = args[5];
         var installedRoot = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "NorroBex", "Agent-v3"));
         var trustedPackageRoot = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NorroBex", "v3", "updates"));
-        // The root must equal the installed folder exactly. The package must sit inside the
+        // The root must equal the installed folder exactly, a trailing separator aside, since the
+        // agent passes its base directory with one. The package must sit inside the
         // updates folder, and the appended separator stops a sibling such as "updates2" from
         // passing the prefix test. 64 characters is the hex length of a 32-byte SHA-256 hash.
         if (!root.Equals(installedRoot, StringComparison.OrdinalIgnoreCase)

@@ -1,4 +1,5 @@
 using NorroBex.Agent;
+using NorroBex.Shared;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -9,7 +10,7 @@ builder.Services.AddWindowsService(settings =>
     settings.ServiceName = "NorroBex Agent";
 });
 
-builder.Services.AddSingleton(AgentOptions.Load());
+builder.Services.AddSingleton(InstalledAgentConfig.Load(InstalledAgentConfig.DefaultPath));
 builder.Services.AddHostedService<AgentWorker>();
 builder.Services.AddHostedService<UpdateWorker>();
 

@@ -2,6 +2,7 @@ using NorroBex.Shared;
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -9,6 +10,7 @@ using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using TimeoutException = System.TimeoutException;
 
 namespace NorroBex.CustomerSetup;
 
@@ -155,7 +157,7 @@ public static class SetupEngine
         // run without it.
         File.WriteAllText(SetupPaths.Marker, JsonSerializer.Serialize(new InstallMarker(
             OwnsRustDesk: shouldInstallEngine || previouslyOwnedRemoteControl,
-            InstalledUtc: DateTime.UtcNow.ToString("O"))));
+            InstalledAtUtc: DateTime.UtcNow.ToString("O"))));
         Report(8, "השליטה מרחוק ועוזר התיקונים הותקנו. אפשר לפתוח את חלון התמיכה.", true);
     }
 

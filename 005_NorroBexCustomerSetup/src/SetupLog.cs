@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.Json;
 using System.Windows;
 
 namespace NorroBex.CustomerSetup;
@@ -38,4 +39,14 @@ public sealed partial class SetupLog
         error.Code,
         error.Title,
     });
+
+    /// <summary>
+    /// Writes one JSON line per entry; the gate keeps lines whole when the worker thread and the
+    /// window write at once.
+    /// </summary>
+    private void Append(object entry)
+    {
+        string line = JsonSerializer.Serialize(entry) + Environment.NewLine;
+        lock (_gate) File.AppendAllText(Path, line);
+    }
 }

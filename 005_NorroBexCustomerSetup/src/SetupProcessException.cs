@@ -17,4 +17,11 @@ public sealed class SetupProcessException : Exception
 {
     public int ExitCode { get; }
     public string Executable { get; }
+
+    public SetupProcessException(string executable, int exitCode)
+        : base($"רכיב ההתקנה {System.IO.Path.GetFileName(executable)} הסתיים בקוד {exitCode}.")
+    {
+        Executable = executable;
+        ExitCode = exitCode;
+    }
 }

@@ -21,7 +21,9 @@ public static partial class ScriptGuard
         return false;
     }
 
-    [GeneratedRegex(@"(?i)\b(Restart-Computer|Stop-Computer|Format-Volume|Clear-Disk|Set-MpPreference|diskpart|bcdedit|reg\s+delete|format\s+[a-z]:)\b")]
+    // The drive form of format ends in a colon, so it stands outside the closing word boundary,
+    // which would need a letter right after the colon.
+    [GeneratedRegex(@"(?i)\b(Restart-Computer|Stop-Computer|Format-Volume|Clear-Disk|Set-MpPreference|diskpart|bcdedit|reg\s+delete)\b|\bformat\s+[a-z]:")]
     private static partial Regex Dangerous();
 
     [GeneratedRegex(@"(?i)\bRemove-Item\b")]

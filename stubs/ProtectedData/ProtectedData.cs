@@ -6,7 +6,7 @@ using System.Text;
 
 namespace System.Security.Cryptography;
 
-public enum DataProtectionScope { CurrentUser, LocalMachine }
+public enum DataProtectionScope { LocalMachine = 1 }
 
 public static class ProtectedData
 {
@@ -31,8 +31,7 @@ public static class ProtectedData
         return plain;
     }
 
-    // The scope is part of the key, so data protected for one scope never opens under the other;
-    // CurrentUser adds the user name, as DPAPI binds that scope to the account.
-    private static byte[] Key(DataProtectionScope scope) => SHA256.HashData(Encoding.UTF8.GetBytes(
-        File.ReadAllText("/etc/machine-id").Trim() + "|" + scope + (scope == DataProtectionScope.CurrentUser ? "|" + Environment.UserName : "")));
+    // Only the LocalMachine scope is used, so the key depends on this machine alone.
+    private static byte[] Key(DataProtectionScope scope) =>
+        SHA256.HashData(Encoding.UTF8.GetBytes(File.ReadAllText("/etc/machine-id").Trim() + "|" + scope));
 }

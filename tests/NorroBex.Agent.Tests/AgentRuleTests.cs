@@ -31,6 +31,9 @@ public class ScriptGuardTests
     [InlineData("Remove-Item $env:TEMP\\..\\Documents", true)]
     [InlineData("Remove-Item $env:TEMP\\a\nRemove-Item C:\\Data", true)]
     [InlineData("Remove-Item C:\\Data; Write-Output $env:TEMP", true)]
+    [InlineData("Remove-Item -Path $env:TEMP\\a,$env:TMP\\b", false)]
+    [InlineData("Remove-Item $env:TEMP\\*, C:\\Data -Recurse", true)]
+    [InlineData("del C:\\Data\\*", true)]
     [InlineData("Get-Process | Sort-Object CPU", false)]
     public void RemoveItemIsAllowedOnlyInsideTheCleanupPaths(string script, bool needsApproval) =>
         Assert.Equal(needsApproval, ScriptGuard.RequiresApproval(script));

@@ -594,7 +594,9 @@ public static class SetupEngine
     {
         if (!Directory.Exists(path)) return;
         try { Directory.Delete(path, recursive: true); }
-        catch (IOException)
+        // A running executable, such as the panel or this uninstaller, refuses deletion with
+        // access denied rather than a sharing violation.
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             // 0x00000004 is MOVEFILE_DELAY_UNTIL_REBOOT with a null target, which asks Windows to
             // delete the item at the next restart. Files are registered first and directories

@@ -55,7 +55,8 @@ class Program
             {
                 throw new InvalidDataException("Update package missing required binaries.");
             }
-            await ControlServiceAsync("stop", "NorroBexAgent");
+            // Stopping a service that is already stopped fails, so it is stopped only while it runs.
+            if (!await IsServiceStoppedAsync()) await ControlServiceAsync("stop", "NorroBexAgent");
             // This polls about once a second for up to a minute. The check after the loop decides
             // whether stopping timed out.
             for (var attempt = 0; attempt < 60; attempt++)

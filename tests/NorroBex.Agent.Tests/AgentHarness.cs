@@ -35,7 +35,7 @@ public sealed class AgentHarness : IAsyncDisposable
             var config = InstalledAgentConfig.Load(Path.Combine(Folder, "agent.json"));
             File.WriteAllText(Path.Combine(Folder, "agent.json"), JsonSerializer.Serialize(config with { DeviceTokenProtected = InstalledAgentConfig.ProtectToken(token) }));
         }
-        _agent = Start("003_Agent", "NorroBex.Agent.dll", _ => { });
+        _agent = Start("NorroBex.Agent", "NorroBex.Agent.dll", _ => { });
     }
 
     public static async Task<AgentHarness> Start(LocalConsentState consent)

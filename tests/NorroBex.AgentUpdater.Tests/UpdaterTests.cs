@@ -99,7 +99,7 @@ public sealed class UpdaterTests : IDisposable
     private void Update(params string[] args)
     {
         var configuration = Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)))!;
-        Assert.Equal(0, Run("dotnet", [Path.Combine(Repository, "002_NorroBexAgentUpdater", "bin", configuration, "net10.0", "NorroBex.AgentUpdater.dll"), .. args]).ExitCode);
+        Assert.Equal(0, Run("dotnet", [Path.Combine(Repository, "NorroBex.AgentUpdater", "bin", configuration, "net10.0", "NorroBex.AgentUpdater.dll"), .. args]).ExitCode);
     }
 
     private (int ExitCode, string Output) Run(string program, params string[] args)

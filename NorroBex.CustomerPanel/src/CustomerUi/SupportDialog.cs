@@ -19,30 +19,29 @@ public static class SupportDialog
     public static bool Show(Window? owner, string title, string message, string accept = "הבנתי", string? reject = null, DateTime? expiresUtc = null)
     {
         var approved = false;
-        var darkGreen = new SolidColorBrush(Color.FromRgb(24, 53, 78));
+        var ink = new SolidColorBrush(Color.FromRgb(24, 53, 78));
         var window = new Window
         {
             Title = "פתרונות דיגיטל · " + title, Width = 520, MinWidth = 420,
             SizeToContent = SizeToContent.Height,   // grow to fit a long message — never a fixed height
             MaxHeight = SystemParameters.WorkArea.Height - 40,
             WindowStartupLocation = owner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
-            FlowDirection = FlowDirection.RightToLeft, Background = Brushes.White, Foreground = darkGreen,
+            FlowDirection = FlowDirection.RightToLeft, Background = Brushes.White, Foreground = ink,
             FontFamily = new FontFamily("Segoe UI"), FontSize = 16, ResizeMode = ResizeMode.NoResize
         };
         if (owner is not null) window.Owner = owner;
         var content = new StackPanel { Margin = new Thickness(24) };
-        content.Children.Add(new TextBlock { Text = title, Foreground = darkGreen, FontSize = 23, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+        content.Children.Add(new TextBlock { Text = title, Foreground = ink, FontSize = 23, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
         content.Children.Add(new TextBlock
         {
-            Text = message, Foreground = darkGreen, TextWrapping = TextWrapping.Wrap,
+            Text = message, Foreground = ink, TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 16, 0, 16)
         });
         // Live countdown line (stays empty when there is no deadline to count down to).
-        var remaining = new TextBlock { Foreground = darkGreen, FontSize = 14, Margin = new Thickness(0, 0, 0, 12) };
+        var remaining = new TextBlock { Foreground = ink, FontSize = 14, Margin = new Thickness(0, 0, 0, 12) };
         content.Children.Add(remaining);
 
         var actions = new WrapPanel();
-        approved = false;
         // Without a reject button, Enter triggers accept; with one, Escape maps to reject via
         // IsCancel and accept is not the default.
         var acceptButton = new Button { Content = accept, IsDefault = reject is null };

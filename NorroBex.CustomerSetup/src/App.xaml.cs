@@ -31,7 +31,7 @@ public partial class App : Application
                 if (identity.Phone != consent.Phone) throw new InvalidDataException("פרטי הלקוח וההסכמה אינם תואמים.");
                 Directory.CreateDirectory(LocalPaths.Root);
                 log("מתחיל חידוש התקנה קיימת");
-                await global::NorroBex.CustomerSetup.SetupEngine.Install(
+                await SetupEngine.Install(
                     new SetupRequest(identity.Phone, identity.UnprotectPin(), null,
                         consent.ConsentMode == "unattended" && consent.ConsentUntilUtc.HasValue && consent.ConsentUntilUtc.Value > DateTime.UtcNow,
                         consent.AllowRepairs, identity.Name),

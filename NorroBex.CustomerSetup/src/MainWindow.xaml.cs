@@ -108,13 +108,13 @@ public partial class MainWindow : Window
         LogBox.Clear();
         _elapsed.Restart();
         _timer.Start();
-        var progress = new Progress<SetupProgress>(UpdateProgress);
+        IProgress<SetupProgress> progress = new Progress<SetupProgress>(UpdateProgress);
         try
         {
             _log = new SetupLog();
             // Runs the install off the UI thread; Progress marshals each report back to
             // UpdateProgress on the UI thread, while the log write happens on the worker thread.
-            await Task.Run(() => SetupEngine.Install(request, _ => { }, System.Threading.CancellationToken.None, _existingConsentUntilUtc, item => { _log.Write(item); ((IProgress<SetupProgress>)progress).Report(item); }));
+            await Task.Run(() => SetupEngine.Install(request, _ => { }, System.Threading.CancellationToken.None, _existingConsentUntilUtc, item => { _log.Write(item); progress.Report(item); }));
             _completed = true;
             foreach (var step in _steps) step.State = "הושלם";
             InstallProgress.Value = _steps.Length;

@@ -77,16 +77,14 @@ public static class SetupEngine
         // group.
         await ProcessRunner.Run("icacls.exe", cancellation, CustomerIdentity.DefaultPath,
             "/grant:r", "*S-1-5-32-545:R");
-        string consentPath = LocalConsentState.DefaultPath;
-        string consentPhone = request.NormalizedPhone;
         string consentMode = request.UnattendedFor24Hours ? "unattended" : "prompt";
         // A caller-supplied expiry keeps an existing unattended window rather than restarting the
         // 24 hours. Prompt mode never has an expiry.
         DateTime? consentUntilUtc = request.UnattendedFor24Hours
             ? (preserveConsentUntilUtc ?? DateTime.UtcNow.AddHours(24))
             : null;
-        LocalConsentState.Save(consentPath, new LocalConsentState(
-            consentPhone, consentMode, consentUntilUtc, request.AllowRepairs, true));
+        LocalConsentState.Save(LocalConsentState.DefaultPath, new LocalConsentState(
+            request.NormalizedPhone, consentMode, consentUntilUtc, request.AllowRepairs, true));
 
         // Deleting the stop file before the agent service restarts keeps a flag left by an earlier
         // run from taking effect. File.Delete does nothing if the file is absent.
@@ -125,7 +123,7 @@ public static class SetupEngine
             await ScreenEngineInstaller.WaitForNativeInstaller(engineInstallStartedUtc, cancellation);
             // The engine copies files asynchronously after launching. Wait for the expected files
             // before copying the rest of the agent so a half-written executable is never installed.
-            for (int attempt = 0; attempt < 120 && !SetupEngine.InstalledEngineMatches(SetupPaths.RustDeskExe); attempt++)
+            for (int attempt = 0; attempt < 120 && !InstalledEngineMatches(SetupPaths.RustDeskExe); attempt++)
                 await Task.Delay(500, cancellation);
             if (!InstalledEngineMatches(SetupPaths.RustDeskExe))
             {
@@ -318,9 +316,8 @@ public static class SetupEngine
         response.EnsureSuccessStatusCode();
         string body = await response.Content.ReadAsStringAsync(cancellation);
         JsonNode? json = JsonNode.Parse(body);
-        string token = json?["token"]?.ToString() ??
-                       throw new InvalidDataException("שרת התמיכה לא החזיר אסימון מכשיר.");
-        return token;
+        return json?["token"]?.ToString() ??
+               throw new InvalidDataException("שרת התמיכה לא החזיר אסימון מכשיר.");
     }
 
     private static async Task<bool> ChangeExistingPin(string token, string pin, string name, CancellationToken cancellation)
@@ -348,10 +345,10 @@ public static class SetupEngine
     /// <summary>
     /// Disposes every Process handle returned by a snapshot, so polling loops do not leak handles.
     /// </summary>
-    private sealed class AgentProcesses : IDisposable
+    private sealed class ProcessSnapshot : IDisposable
     {
         private readonly Process[] _processes;
-        public AgentProcesses(Process[] processes) => _processes = processes;
+        public ProcessSnapshot(Process[] processes) => _processes = processes;
         public int Count => _processes.Length;
         public void Dispose()
         {
@@ -373,7 +370,7 @@ public static class SetupEngine
         for (int attempt = 0; attempt < 60; attempt++)
         {
             cancellation.ThrowIfCancellationRequested();
-            using var processes = new AgentProcesses(Process.GetProcessesByName("NorroBex.Agent"));
+            using var processes = new ProcessSnapshot(Process.GetProcessesByName("NorroBex.Agent"));
             if (processes.Count == 0) return;
             await Task.Delay(250, cancellation);
         }
@@ -392,7 +389,7 @@ public static class SetupEngine
         for (int attempt = 0; attempt < 60; attempt++)
         {
             cancellation.ThrowIfCancellationRequested();
-            using var processes = new AgentProcesses(Process.GetProcessesByName("NorroBex.CustomerPanel"));
+            using var processes = new ProcessSnapshot(Process.GetProcessesByName("NorroBex.CustomerPanel"));
             if (processes.Count == 0) return;
             await Task.Delay(250, cancellation);
         }

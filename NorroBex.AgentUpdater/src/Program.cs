@@ -65,10 +65,8 @@ class Program
                 await Task.Delay(1000);
             }
             if (!await IsServiceStoppedAsync()) throw new TimeoutException("Agent service did not stop.");
-            foreach (var item in entries)
+            foreach (var (source, destination) in entries)
             {
-                var source = item.Source;
-                var destination = item.Destination;
                 var target = Path.Combine(root, destination);
                 var previous = Path.Combine(backup, destination);
                 Directory.CreateDirectory(Path.GetDirectoryName(previous)!);
